@@ -331,7 +331,7 @@ internal static class Rescuer
 }
 
 /// <summary>
-/// 落ちる前に誰が持っていたかを覚えておく（細工3）。
+/// 落ちる前に誰が持っていたかを覚えておく。
 /// 落ちてから拾ったものまで助けると、塔を造って持ち出す抜け道を作ってしまう
 /// </summary>
 internal static class GrabHistory
@@ -440,7 +440,7 @@ internal static class GrabHistory
 }
 
 /// <summary>
-/// 救出した直後の短い間は無敵にする（細工2）
+/// 救出した直後の短い間は無敵にする
 /// </summary>
 internal static class Grace
 {
@@ -469,7 +469,7 @@ internal static class Grace
     }
 }
 
-/// <summary>どう壊れるものでも無敵期間中は無視する（細工2の仕上げ）</summary>
+/// <summary>どう壊れるものでも無敵期間中は無視する</summary>
 [HarmonyPatch]
 static class GraceBreakPatch
 {
@@ -485,7 +485,7 @@ static class GraceBreakPatch
 }
 
 /// <summary>
-/// 調査用（細工4の確認）。「奈落に落ちたのにログが出ず消えた」場合に、
+/// 調査用。「奈落に落ちたのにログが出ず消えた」場合に、
 /// 落ちた後の実際の処理を見るためのログ
 /// </summary>
 internal static class Diag
