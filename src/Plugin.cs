@@ -387,7 +387,7 @@ internal static class GrabHistory
         // The set removes items found both in the cart's list and by the overlap.
         var found = new HashSet<PhysGrabObject>();
 
-        // 中に入っていると认めたぶん
+        // 中に入っていると認めたぶん
         var list = Traverse.Create(cart.GetComponent(CartType)).Field("itemsInCart").GetValue<System.Collections.IList>();
         if (list != null)
             foreach (var entry in list)
