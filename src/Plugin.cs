@@ -449,18 +449,18 @@ internal static class Grace
     /// </summary>
     private static readonly Dictionary<int, float> until = new Dictionary<int, float>();
 
-    public static void Start(Component item)
+    public static void Start(Component detector)
     {
         float seconds = PitRescuePlugin.InvincibleSeconds.Value;
         if (seconds <= 0f) return;
         // Example: at t=100 with 2.5 seconds, protection lasts until 102.5; a second rescue
         // overwrites the end time.
-        until[item.GetInstanceID()] = Time.time + seconds;
+        until[detector.GetInstanceID()] = Time.time + seconds;
     }
 
-    public static bool IsActive(Component item)
+    public static bool IsActive(Component detector)
     {
-        int id = item.GetInstanceID();
+        int id = detector.GetInstanceID();
         if (!until.TryGetValue(id, out float end)) return false;
         // Expired entries are removed the first time they are checked after expiry.
         if (Time.time < end) return true;
